@@ -225,7 +225,7 @@ namespace LogInstance {
 			int frequency_queue_front = 0;
 			int frequency_queue_rear = 0;
 
-			while (is_run) {
+			do {
 				try {
 					using (MemoryMappedFile mmf = MemoryMappedFile.OpenExisting("log-client-A6EA4A16-0ADE-4F62-ABA9-67206D182245"))
 					using (MemoryMappedViewAccessor mmfa = mmf.CreateViewAccessor()) {
@@ -294,7 +294,7 @@ namespace LogInstance {
 						Thread.Sleep(100);
 					}
 				}
-			}
+			} while (is_run);
 		}
 
 		protected static void SendLogData(Mutex mutex, EventWaitHandle get_event, EventWaitHandle put_event, MemoryMappedViewAccessor mmfa, long capacity, byte[] log_data) {
