@@ -17,17 +17,20 @@ namespace LogInstance.Tests {
 
 		[Fact]
 		public void RecordsReachTheRingBetweenCreateAndDestroy() {
-			LogClient client = StartWorker(65536, Log.INFO);
-			Log.I("one");
-			Log.W("two");
-			Log.E("three");
-			Log.Stop();
-			client.Dispose();
+			// Stop right after Start races the worker's start, so a few rounds are run.
+			for (int round = 0; round < 10; ++round) {
+				LogClient client = StartWorker(65536, Log.INFO);
+				Log.I("one");
+				Log.W("two");
+				Log.E("three");
+				Log.Stop();
+				client.Dispose();
 
-			Assert.Equal(new byte[] { 0x16, Log.INFO, Log.WARNING, Log.ERROR, 0x18 }, client.Records.Select(record => record.Kind));
-			Assert.Equal(new[] { null, "one", "two", "three", null }, client.Records.Select(record => record.Text));
-			Assert.All(client.Records, record => Assert.Equal(mac, record.Mac));
-			Assert.All(client.Records, record => Assert.Equal(Log.PROCESS_LOG_SERVICE, record.ProcessNameId));
+				Assert.Equal(new byte[] { 0x16, Log.INFO, Log.WARNING, Log.ERROR, 0x18 }, client.Records.Select(record => record.Kind));
+				Assert.Equal(new[] { null, "one", "two", "three", null }, client.Records.Select(record => record.Text));
+				Assert.All(client.Records, record => Assert.Equal(mac, record.Mac));
+				Assert.All(client.Records, record => Assert.Equal(Log.PROCESS_LOG_SERVICE, record.ProcessNameId));
+			}
 		}
 
 		[Fact]
