@@ -21,7 +21,7 @@ namespace Example {
 			client.Dispose();
 
 			foreach (LogClient.Record record in client.Records) {
-				string kind = record.Kind < level_names.Length ? level_names[record.Kind] : record.Kind == 0x16 ? "CREATE" : record.Kind == 0x18 ? "DESTROY" : "0x" + record.Kind.ToString("x2");
+				string kind = record.Kind < level_names.Length ? level_names[record.Kind] : record.Kind == 0x16 ? "CREATE" : "DESTROY";
 				Console.WriteLine(kind + " " + BitConverter.ToString(record.Mac) + " " + record.Time.ToString("o") + " " + record.ProcessNameId + " " + record.Text);
 			}
 		}

@@ -16,8 +16,6 @@ namespace LogInstance.Stubs {
 			public byte[] Mac;
 			public DateTime Time;
 			public short ProcessNameId;
-			public ulong ProcessId;
-			public ulong ThreadId;
 			public string Text;
 		}
 
@@ -104,14 +102,12 @@ namespace LogInstance.Stubs {
 					Kind = data[index],
 					Mac = new byte[6],
 					Time = new DateTime((BitConverter.ToInt64(data, index + 8) & 0xffffffffffff) << 16, DateTimeKind.Utc),
-					ProcessNameId = BitConverter.ToInt16(data, index + 14),
-					ProcessId = BitConverter.ToUInt64(data, index + 16)
+					ProcessNameId = BitConverter.ToInt16(data, index + 14)
 				};
 				Buffer.BlockCopy(data, index + 2, record.Mac, 0, 6);
 				if (record.Kind >= 0x16 && record.Kind <= 0x1b) {
 					index += 24;
 				} else {
-					record.ThreadId = BitConverter.ToUInt64(data, index + 24);
 					int end = index + 32;
 					while (data[end] != 0 || data[end + 1] != 0) {
 						end += 2;
