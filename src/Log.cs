@@ -84,7 +84,8 @@ namespace LogInstance {
 			if (thread != null) {
 				lock (log_data_list) {
 					// Wakes the worker at once instead of after its 100 ms wait. Join returns only
-					// after the queue is drained and the destroy record is sent.
+					// after the queue is drained and the destroy record is sent, or once the log
+					// client is found not ready or not reading.
 					Monitor.Pulse(log_data_list);
 				}
 				thread.Join();
@@ -231,8 +232,12 @@ namespace LogInstance {
 					using (MemoryMappedViewAccessor mmfa = mmf.CreateViewAccessor()) {
 						long capacity = mmfa.Capacity;
 						// The ready bit must be set before the create record is sent.
-						while ((mmfa.ReadByte(15) & 0x80) == 0x00) {
+						while (is_run && (mmfa.ReadByte(15) & 0x80) == 0x00) {
 							Thread.Sleep(100);
+						}
+						// Stopped before the ready bit was set: the queued records are dropped.
+						if ((mmfa.ReadByte(15) & 0x80) == 0x00) {
+							continue;
 						}
 						SendLogData(mutex, get_event_handle, put_event_handle, mmfa, capacity, GetProcessCreateData());
 
@@ -295,6 +300,9 @@ namespace LogInstance {
 					}
 				}
 			} while (is_run);
+			get_event_handle.Close();
+			put_event_handle.Close();
+			mutex.Close();
 		}
 
 		protected static void SendLogData(Mutex mutex, EventWaitHandle get_event, EventWaitHandle put_event, MemoryMappedViewAccessor mmfa, long capacity, byte[] log_data) {
@@ -312,13 +320,17 @@ namespace LogInstance {
 				// data_capacity - 60.
 				long free = (get > put ? 0 : data_capacity) + get - put;
 				// Needs at least one byte to spare, so put == get always means empty. The mutex is
-				// released while waiting so the reader can advance get.
+				// released while waiting so the reader can advance get. When stopping, a wait in
+				// which the reader frees nothing ends the worker.
 				while (log_data.Length >= free) {
 					mutex.ReleaseMutex();
-					put_event.WaitOne(100);
+					bool is_read = put_event.WaitOne(100);
 					try {
 						mutex.WaitOne();
 					} catch (AbandonedMutexException) {
+					}
+					if (!is_read && !is_run) {
+						throw new TimeoutException("The log client reads no records.");
 					}
 
 					get = mmfa.ReadInt32(0x00);

@@ -1,5 +1,7 @@
+using System.IO.MemoryMappedFiles;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using LogInstance.Stubs;
 using Xunit;
 
@@ -74,6 +76,23 @@ namespace LogInstance.Tests {
 			client.Dispose();
 
 			Assert.Equal(texts, client.Records.Where(record => record.Text != null).Select(record => record.Text));
+		}
+
+		[Theory]
+		[InlineData(0x00)]
+		[InlineData(0x80)]
+		public void StopReturnsWhenNoOneReadsTheRing(byte header) {
+			// A ring that is never made ready, or that is full with no reader left.
+			FreshLog.Reset();
+			using (MemoryMappedFile mmf = MemoryMappedFile.CreateNew("log-client-A6EA4A16-0ADE-4F62-ABA9-67206D182245", 4096))
+			using (MemoryMappedViewAccessor mmfa = mmf.CreateViewAccessor()) {
+				mmfa.Write(15, header);
+				Log.Start(Log.PROCESS_LOG_SERVICE);
+				for (int i = 0; i < 50; ++i) {
+					Log.I(new string('x', 100));
+				}
+				Assert.True(Task.Run(() => Log.Stop()).Wait(5000));
+			}
 		}
 
 		[Fact]
