@@ -263,7 +263,7 @@ namespace LogInstance {
 							// The low 7 bits of byte 15 set the level. A value above FATAL stops
 							// all logging.
 							Level = (byte) (mmfa.ReadByte(15) & 0x7f);
-							if (Level > 0) {
+							if (Level > DEBUG) {
 								long current_ticks = DateTime.UtcNow.Ticks;
 								// Rate limit, skipped at DEBUG level. One slot stays empty, so at
 								// most 299 records are sent per 18,000,000,000 ticks (30 minutes).
