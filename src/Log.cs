@@ -355,8 +355,6 @@ namespace LogInstance {
 					}
 				}
 				get_event.Set();
-			} catch (Exception) {
-				throw;
 			} finally {
 				mutex.ReleaseMutex();
 			}
